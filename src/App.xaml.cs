@@ -125,11 +125,10 @@ namespace AutoUpdater
                 Application.Current.Dispatcher.Invoke(
                     new Action(() =>
                     {
-                        String clientFileName = "BrarozaHQLoader.exe";
+                        String clientFileName = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "\\BrarozaHQLoader.exe";
                         int counter = 0;
                         // At most five waits of 500 ms, then one final check, about 2.5 seconds in
-                        // all. The bare name resolves against the working directory, while the
-                        // client is started from the exe's own folder.
+                        // all, on the client in the exe's own folder.
                         for (; IsFileInUse(clientFileName) && counter < 5; counter++)
                         {
                             Log("文件KiiikHQLoader.exe被占用，等待500毫秒 counter=" + counter);
@@ -254,15 +253,15 @@ namespace AutoUpdater
                 String str1 = s1[i];
                 String str2 = s2[i];
 
-                // The shorter part is padded on the right with zeros, so parts compare as
-                // left-aligned digit strings: "2" against "10" compares 20 with 10 and returns 1.
+                // The shorter part is padded on the left with zeros, so parts compare by their
+                // numeric value: "2" against "10" compares 02 with 10 and returns -1.
                 while (str1.Length < str2.Length)
                 {
-                    str1 += "0";
+                    str1 = "0" + str1;
                 }
                 while (str1.Length > str2.Length)
                 {
-                    str2 += "0";
+                    str2 = "0" + str2;
                 }
                 // A part that fails to parse counts as 0.
                 Int32.TryParse(str1, out n1);
@@ -304,8 +303,8 @@ namespace AutoUpdater
         /// <returns></returns>
         public static Version GetCurVersion()
         {
-            FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo("SingleLogin.dll");
             string curPath = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(curPath + "\\SingleLogin.dll");
             string fileName = curPath + "\\Setting\\version.txt";
             if (!File.Exists(fileName))
             {
@@ -354,7 +353,7 @@ namespace AutoUpdater
             System.Reflection.MethodBase theMethod = sFrame.GetMethod();
             string currClsName = String.Format("{0}.{1}", theMethod.DeclaringType.ToString(), theMethod.Name);
 
-            string date = DateTime.Now.ToString("yyyyMMdd hh:mm:ss.fff");
+            string date = DateTime.Now.ToString("yyyyMMdd HH:mm:ss.fff");
             string hashCode = Thread.CurrentThread.ManagedThreadId.ToString();
             try
             {

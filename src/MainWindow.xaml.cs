@@ -60,8 +60,11 @@ namespace AutoUpdater
                         newVersion = ver.ToString();//当前满足条件的最新版本号
                     }
                 }
-                // Packages are handled in Directory.GetFiles order. newVersion ends as the version
-                // of the last one whose UnZipFile returned non-empty.
+                // Packages are handled from the oldest to the newest. newVersion ends as the version
+                // of the last one extracted in full; one that fails stays in Data with all newer
+                // ones, to be tried again at the next start.
+                versions.Sort(App.CompareId);
+                newVersion = "";
                 foreach (Version v in versions)
                 {
                     string file = ZipFilePath + "\\" + "TALBEVIO_" + v.ToString() + ".zip";
@@ -69,6 +72,10 @@ namespace AutoUpdater
                     if (result != "")
                     {
                         newVersion = result;
+                    }
+                    else
+                    {
+                        break;
                     }
 
                     try
@@ -151,9 +158,8 @@ namespace AutoUpdater
         /// <returns></returns>
         private string GetCurVersion()
         {
-            // A bare file name resolves against the working directory, not curPath.
-            FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo("SingleLogin.dll");
             string curPath = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(curPath + "\\SingleLogin.dll");
             string fileName = curPath + "\\Setting\\version.txt";
             if (!File.Exists(fileName))
             {
@@ -214,15 +220,16 @@ namespace AutoUpdater
             fileVer = fileVer.Replace(".zip", "");
             string curVer = GetCurVersion();
             App.Log("当前的版本号为:" + curVer);
-            if (curVer.CompareTo(fileVer) == 1)
+            if (App.CompareId(Version.Parse(curVer), Version.Parse(fileVer)) == 1)
             {
                 App.Log("当前的版本号大于" + fileVer + ",返回");
                 return "";
             }
             App.Log("解压文件:" + file);
-            ZipInputStream s = new ZipInputStream(File.OpenRead(file));
+            ZipInputStream s = null;
             try
             {
+                s = new ZipInputStream(File.OpenRead(file));
                 ZipEntry theEntry;
                 while ((theEntry = s.GetNextEntry()) != null)
                 {
@@ -265,9 +272,9 @@ namespace AutoUpdater
                         {
                             try
                             {
-                                // File.Create needs the parent directory to exist. Files in
-                                // subfolders rely on a directory entry earlier in the archive
-                                // having created it.
+                                // File.Create needs the parent directory to exist, and an archive
+                                // need not hold a directory entry for each subfolder.
+                                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(fileNameToWrite));
                                 streamWriter = File.Create(fileNameToWrite);
                                 break;
                             }
@@ -321,11 +328,15 @@ namespace AutoUpdater
             }
             catch (Exception ee)
             {
-                // Any failure ends this archive, but fileVer is still returned. The caller then
-                // deletes the package and records its version.
+                // Any failure ends this archive and returns "", so the caller keeps the package
+                // and does not record its version.
                 App.Log("解压失败:" + ee.Message);
+                fileVer = "";
             }
-            s.Close();
+            if (s != null)
+            {
+                s.Close();
+            }
             return fileVer;
         }
 
