@@ -354,10 +354,10 @@ namespace AutoUpdater
             string currClsName = String.Format("{0}.{1}", theMethod.DeclaringType.ToString(), theMethod.Name);
 
             string date = DateTime.Now.ToString("yyyyMMdd HH:mm:ss.fff");
-            string hashCode = Thread.CurrentThread.ManagedThreadId.ToString();
+            string threadId = Thread.CurrentThread.ManagedThreadId.ToString();
             try
             {
-                Console.WriteLine("[" + date + "][" + hashCode + "][" + Thread.CurrentThread.Priority.ToString() + "][" + currClsName + "]\t" + content);
+                Console.WriteLine("[" + date + "][" + threadId + "][" + Thread.CurrentThread.Priority.ToString() + "][" + currClsName + "]\t" + content);
                 // An empty line separates entries.
                 Console.WriteLine("");
             }

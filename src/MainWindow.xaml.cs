@@ -312,16 +312,16 @@ namespace AutoUpdater
                     }
                     else if (theEntry.Name.EndsWith("/"))//如果文件是一个目录
                     {
-                        string linshi = target + "//" + theEntry.Name;
-                        if (!IsInsideFolder(target, linshi))
+                        string directoryPath = target + "//" + theEntry.Name;
+                        if (!IsInsideFolder(target, directoryPath))
                         {
                             App.Log("跳过位于目标目录之外的目录:" + theEntry.Name);
                             continue;
                         }
-                        if (!Directory.Exists(linshi))
+                        if (!Directory.Exists(directoryPath))
                         {
                             //创建这个目录
-                            Directory.CreateDirectory(linshi);
+                            Directory.CreateDirectory(directoryPath);
                         }
                     }
                 }
