@@ -148,7 +148,7 @@ namespace AutoUpdater
                         curPath = curPath.Remove(curPath.LastIndexOf('\\'));
                         curPath += "\\BrarozaHQLoader.exe";
                         Log("启动新的程序:" + curPath);
-                        Process kp = Process.Start(curPath);
+                        Process.Start(curPath);
                     }
                 ));
             }

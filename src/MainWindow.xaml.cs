@@ -233,7 +233,6 @@ namespace AutoUpdater
                 ZipEntry theEntry;
                 while ((theEntry = s.GetNextEntry()) != null)
                 {
-                    string directoryName = System.IO.Path.GetDirectoryName(target);
                     string tempfileName = System.IO.Path.GetFileName(theEntry.Name);
 
                     App.Log("开始解压内容:" + tempfileName);
