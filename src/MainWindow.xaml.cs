@@ -57,14 +57,12 @@ namespace AutoUpdater
                     if (ver != null && App.CompareId(ver, curVersion) == 1)
                     {
                         versions.Add(ver);//添加满足条件的版本号
-                        newVersion = ver.ToString();//当前满足条件的最新版本号
                     }
                 }
                 // Packages are handled from the oldest to the newest. newVersion ends as the version
                 // of the last one extracted in full; one that fails stays in Data with all newer
                 // ones, to be tried again at the next start.
                 versions.Sort(App.CompareId);
-                newVersion = "";
                 foreach (Version v in versions)
                 {
                     string file = ZipFilePath + "\\" + "TALBEVIO_" + v.ToString() + ".zip";
